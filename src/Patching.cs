@@ -100,7 +100,7 @@ internal static class ClientStutterGuardZdoDataPatch
     }
   }
 
-  private static void Prefix(object[] __args)
+  internal static void Prefix(object[] __args)
   {
     // Exceptions are swallowed so a reflection failure never reaches the patched method.
     try

@@ -384,7 +384,7 @@ static class SchedulerDiagnostics
     static void Report(System.Collections.IList peers, long now)
     {
         double seconds = ElapsedMs(_intervalStarted, now) / 1000d;
-        Plugin.Log?.LogInfo(FormattableString.Invariant($"[SchedulerBatch] intervalSec={seconds:F1} batches={_batches} attempts={_batchAttempts} " +
+        Plugin.Log?.LogInfo(string.Create(CultureInfo.InvariantCulture, $"[SchedulerBatch] intervalSec={seconds:F1} batches={_batches} attempts={_batchAttempts} " +
             $"timeBudgetStops={_budgetStops} peerLimitStops={_peerLimitStops} deferredPeerAttempts={_deferred} " +
             $"meanBatchMs={(_batches == 0 ? 0 : _batchTotalMs / _batches):F3} maxBatchMs={_batchMaxMs:F3} " +
             $"budgetMs={EffectiveConfig.SchedulerFrameBudgetMs:F2} adaptive={EffectiveConfig.AdaptiveSendWindowEnabled} " +
