@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using SkadiNet;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SkadiNet.Tests
+{
+    /// <summary>
+    /// Starts the plugin once, as BepInEx does, and records what it logs. Harmony patches are
+    /// process wide, so every test runs against this one start.
+    /// </summary>
+    public sealed class PluginHost : ILogListener
+    {
+        private readonly List<string> _lines = new List<string>();
+
+        public PluginHost()
+        {
+            Logger.Listeners.Add(this);
+            Start();
+            ZSteamSocket.RegisterGlobalCallbacks();
+        }
+
+        public BaseUnityPlugin Plugin { get; private set; }
+        public List<string> StartLines { get; private set; }
+
+        public void Start()
+        {
+            Clear();
+            Plugin = Chainloader.LoadPlugin(typeof(SkadiNet.Plugin).Assembly);
+            StartLines = Lines();
+        }
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            lock (_lines)
+                _lines.Add(eventArgs.ToString());
+        }
+
+        public List<string> Lines()
+        {
+            lock (_lines)
+                return _lines.ToList();
+        }
+
+        public void Clear()
+        {
+            lock (_lines)
+                _lines.Clear();
+        }
+    }
+
+    [CollectionDefinition("plugin")]
+    public sealed class PluginCollection : ICollectionFixture<PluginHost>
+    {
+    }
+
+    /// <summary>
+    /// A server and a client of the stand-in game joined by a loopback connection. Each side runs
+    /// its frame in turn, as two processes would.
+    /// </summary>
+    internal sealed class Session
+    {
+        public readonly ZNet Server = new ZNet(true, 1L);
+        public readonly ZNet Client = new ZNet(false, 2L);
+        public readonly ZNetPeer ServerPeer;
+        public readonly ZNetPeer ClientPeer;
+
+        // A client that skips OnNewConnection is a client without the plugin's handshake.
+        public Session(bool clientHandshake = true, Vector3 clientPosition = default)
+        {
+            ZSteamSocket[] sockets = ZSteamSocket.CreateLoopbackPair();
+            ServerPeer = new ZNetPeer(sockets[0], 2L) { m_refPos = clientPosition };
+            ClientPeer = new ZNetPeer(sockets[1], 1L);
+            Server.Awake();
+            Server.OnNewConnection(ServerPeer);
+            Client.Awake();
+            if (clientHandshake)
+                Client.OnNewConnection(ClientPeer);
+            else
+                Client.m_peers.Add(ClientPeer);
+            Client.SetReferencePosition(clientPosition);
+        }
+
+        public void Pump(int frames = 3, float dt = 0.05f)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Server.Awake();
+                Server.Update(dt);
+                Client.Awake();
+                Client.Update(dt);
+            }
+        }
+
+        public static ZDO Create(Vector3 position, string prefab = "Rock") => ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+    }
+}
