@@ -84,7 +84,11 @@ namespace SkadiNet.Tests
             if (clientHandshake)
                 Client.OnNewConnection(ClientPeer);
             else
+            {
+                // What OnNewConnection does, without the plugin's handshake after it.
                 Client.m_peers.Add(ClientPeer);
+                ZDOMan.instance.AddPeer(ClientPeer);
+            }
             Client.SetReferencePosition(clientPosition);
         }
 
@@ -99,6 +103,27 @@ namespace SkadiNet.Tests
             }
         }
 
-        public static ZDO Create(Vector3 position, string prefab = "Rock") => ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+        public static ZDO Create(Vector3 position, string prefab = "Rock") => ZDOMan.instance.CreateNewZDO(position, prefab?.GetStableHashCode() ?? 0);
+
+        public ZDO OnServer(float x, float y, float z, string prefab = "Rock")
+        {
+            Server.Awake();
+            return Create(new Vector3(x, y, z), prefab);
+        }
+
+        public ZDO OnClient(float x, float y, float z, string prefab = "Rock")
+        {
+            Client.Awake();
+            return Create(new Vector3(x, y, z), prefab);
+        }
+
+        // What the client received, in the order it arrived.
+        public string[] Received()
+        {
+            Client.Awake();
+            return ZDOMan.instance.Objects.Select(zdo => $"{zdo.GetPrefab()}@{zdo.GetPosition().y}").ToArray();
+        }
+
+        public static string Name(string prefab, float y) => $"{prefab.GetStableHashCode()}@{y}";
     }
 }
