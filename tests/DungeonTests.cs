@@ -16,31 +16,9 @@ namespace SkadiNet.Tests
             _host = host;
         }
 
-        // The client scene with its prefabs, and a zone system start that builds the policies.
-        private static ZNetScene World()
-        {
-            // Switching filtering off and on forgets the client's layer history.
-            ModConfig.DungeonLayerFiltering.Value = false;
-            ModConfig.DungeonLayerFiltering.Value = true;
-            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            scene.Awake();
-            var portal = new GameObject("Portal");
-            var frame = new GameObject("frame");
-            frame.AddComponent<Teleport>();
-            frame.SetActive(false);
-            portal.AddChild(frame);
-            var crypt = new GameObject("Crypt");
-            crypt.AddComponent<DungeonGenerator>();
-            foreach (GameObject prefab in new[] { new GameObject("Rock"), new GameObject("Player"), new GameObject("Torch"), portal, crypt })
-                scene.AddPrefab(prefab);
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().Awake();
-            ZoneSystem.instance.Start();
-            return scene;
-        }
-
         private static Session DungeonPlayer(float z = 0f)
         {
-            World();
+            Session.World();
             var session = new Session(clientPosition: new Vector3(0f, 2000f, z));
             session.Pump();
             return session;
@@ -81,7 +59,7 @@ namespace SkadiNet.Tests
             }
 
             // A peer that did not negotiate gets every layer.
-            World();
+            Session.World();
             var vanilla = new Session(clientHandshake: false, clientPosition: new Vector3(0f, 2000f, 0f));
             vanilla.OnServer(1f, 10f, 1f);
             vanilla.Pump();
@@ -102,7 +80,7 @@ namespace SkadiNet.Tests
             ZoneSystem.instance.Start();
             session.Pump();
             Assert.False(FeatureNegotiation.IsDungeonLayerNegotiatedForPeer(session.ClientPeer));
-            World();
+            Session.World();
             session.Pump();
             Assert.True(FeatureNegotiation.IsDungeonLayerNegotiatedForPeer(session.ClientPeer));
         }
@@ -110,7 +88,7 @@ namespace SkadiNet.Tests
         [Fact]
         public void ClientCreatesOnlyItsLayerAndKeepsTheOldOneBriefly()
         {
-            ZNetScene scene = World();
+            ZNetScene scene = Session.World();
             var session = new Session(clientPosition: new Vector3(0f, 10f, 0f));
             session.Pump();
             Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
@@ -140,7 +118,7 @@ namespace SkadiNet.Tests
         [Fact]
         public void TeleportAcrossLayersWaitsForAFloor()
         {
-            ZNetScene scene = World();
+            ZNetScene scene = Session.World();
             var session = new Session(clientPosition: new Vector3(0f, 10f, 0f));
             session.Pump();
             Player player = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
@@ -178,7 +156,7 @@ namespace SkadiNet.Tests
         [Fact]
         public void OwnershipStaysOnTheUidsLayer()
         {
-            World();
+            Session.World();
             var session = new Session(clientPosition: new Vector3(0f, 10f, 0f));
             session.Pump();
             ZDO surface = session.OnServer(1f, 10f, 1f);

@@ -92,6 +92,28 @@ namespace SkadiNet.Tests
             Client.SetReferencePosition(clientPosition);
         }
 
+        // The client scene with its prefabs, and a zone system start that builds the policies.
+        public static ZNetScene World()
+        {
+            // Switching filtering off and on forgets the client's layer history.
+            ModConfig.DungeonLayerFiltering.Value = false;
+            ModConfig.DungeonLayerFiltering.Value = true;
+            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            scene.Awake();
+            var portal = new GameObject("Portal");
+            var frame = new GameObject("frame");
+            frame.AddComponent<Teleport>();
+            frame.SetActive(false);
+            portal.AddChild(frame);
+            var crypt = new GameObject("Crypt");
+            crypt.AddComponent<DungeonGenerator>();
+            foreach (GameObject prefab in new[] { new GameObject("Rock"), new GameObject("Player"), new GameObject("Torch"), portal, crypt })
+                scene.AddPrefab(prefab);
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().Awake();
+            ZoneSystem.instance.Start();
+            return scene;
+        }
+
         public void Pump(int frames = 3, float dt = 0.05f)
         {
             for (int i = 0; i < frames; i++)

@@ -15,7 +15,8 @@ public class ZDOMan
 
     internal static ZDOMan s_instance;
     private readonly long m_sessionID;
-    private uint m_nextUid = 1;
+    // Unique across the process, as every real session has its own random id.
+    private static uint s_nextUid = 1;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private readonly HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
     public List<ZDOPeer> m_peers = new List<ZDOPeer>();
@@ -41,7 +42,7 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
-        var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position, prefab, m_sessionID);
+        var zdo = new ZDO(new ZDOID(m_sessionID, s_nextUid++), position, prefab, m_sessionID);
         m_objectsByID.Add(zdo.m_uid, zdo);
         return zdo;
     }
