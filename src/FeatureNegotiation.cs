@@ -199,7 +199,7 @@ namespace SkadiNet
 
         internal static int Size(object package)
         {
-            return (int)AccessTools.DeclaredMethod(package.GetType(), "Size", Type.EmptyTypes).Invoke(package, null);
+            return (int)ReflectionCache.ZPackageSizeMethod.Invoke(package, null);
         }
 
         internal static bool TryBuildCompressedPackage(object package, out object compressed)
@@ -215,7 +215,7 @@ namespace SkadiNet
                 deflate.Write(data, 0, data.Length);
             if (output.Length >= data.Length)
                 return false;
-            compressed = NewPackage(package.GetType(), output.ToArray());
+            compressed = ReflectionCache.ZPackageBytesConstructor.Invoke(new object[] { output.ToArray() });
             return true;
         }
 
@@ -231,18 +231,13 @@ namespace SkadiNet
             var original = new byte[BitConverter.ToInt32(data, Marker.Length)];
             using (var inflate = new DeflateStream(new MemoryStream(data, HeaderBytes, data.Length - HeaderBytes), CompressionMode.Decompress))
                 inflate.ReadExactly(original, 0, original.Length);
-            result = NewPackage(package.GetType(), original);
+            result = ReflectionCache.ZPackageBytesConstructor.Invoke(new object[] { original });
             return true;
         }
 
         private static byte[] GetArray(object package)
         {
-            return (byte[])AccessTools.DeclaredMethod(package.GetType(), "GetArray", Type.EmptyTypes).Invoke(package, null);
-        }
-
-        private static object NewPackage(Type type, byte[] data)
-        {
-            return AccessTools.DeclaredConstructor(type, new[] { typeof(byte[]) }).Invoke(new object[] { data });
+            return (byte[])ReflectionCache.ZPackageGetArrayMethod.Invoke(package, null);
         }
     }
 }

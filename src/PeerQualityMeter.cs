@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using HarmonyLib;
 using UnityEngine;
 
 namespace SkadiNet
@@ -18,7 +17,7 @@ namespace SkadiNet
         {
             if (rpc == null)
                 return;
-            if (!(AccessTools.Field(rpc.GetType(), "m_ping")?.GetValue(rpc) is float seconds))
+            if (!(ReflectionCache.ZRpcPingField?.GetValue(rpc) is float seconds))
                 return;
             float ms = seconds * 1000f;
             if (float.IsNaN(ms) || float.IsInfinity(ms) || ms < 0f)

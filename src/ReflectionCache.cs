@@ -26,12 +26,16 @@ namespace SkadiNet
             ZNetIsServerMethod, ZNetGetReferencePositionMethod, ZNetSceneCreateDestroyObjectsMethod, ZNetSceneCreateObjectsMethod,
             ZNetSceneRemoveObjectsMethod, ZNetSceneIsAreaReadyMethod, ZNetSceneInActiveAreaMethod, ZRpcInvokeMethod,
             ZSteamSocketSendMethod, ZSteamSocketRecvMethod, ZdoListGetEnumeratorMethod, ZoneSystemStartMethod, ZDOManInstanceGetter,
-            ZNetInstanceGetter;
+            ZNetInstanceGetter, ZPackageGetArrayMethod, ZPackageSizeMethod;
+
+        internal static ConstructorInfo ZPackageBytesConstructor;
+
+        internal static PropertyInfo ZDOIDUserIdProperty, ZDOIDIdProperty;
 
         internal static FieldInfo ZDOManPeersField, ZDOManSendTimerField, ZDOManNextSendPeerField, ZDOManTempSectorObjectsField,
             ZDOManTempToSyncDistantField, ZDOManPeerNetPeerField, ZDOUidField, ZNetPeersField, ZNetPeerRpcField, ZNetPeerUidField,
             ZNetPeerRefPosField, ZNetPeerCharacterIdField, ZRpcSocketField, ZNetSceneInstanceField, ZNetSceneNamedPrefabsField,
-            ZNetSceneTempCurrentObjectsField, ZNetSceneTempCurrentDistantObjectsField, PlayerLocalPlayerField;
+            ZNetSceneTempCurrentObjectsField, ZNetSceneTempCurrentDistantObjectsField, PlayerLocalPlayerField, ZRpcPingField;
 
         internal static void Resolve()
         {
@@ -84,6 +88,11 @@ namespace SkadiNet
             ZSteamSocketRecvMethod = Method(ZSteamSocketType, "Recv");
             ZdoListGetEnumeratorMethod = zdoList?.GetMethod("GetEnumerator", Type.EmptyTypes);
             ZoneSystemStartMethod = Method(ZoneSystemType, "Start");
+            ZPackageGetArrayMethod = Method(ZPackageType, "GetArray", Type.EmptyTypes);
+            ZPackageSizeMethod = Method(ZPackageType, "Size", Type.EmptyTypes);
+            ZPackageBytesConstructor = ZPackageType?.GetConstructor(new[] { typeof(byte[]) });
+            ZDOIDUserIdProperty = ZDOIDType?.GetProperty("UserID");
+            ZDOIDIdProperty = ZDOIDType?.GetProperty("ID");
 
             ZDOManPeersField = SilentField(ZDOManType, "m_peers");
             ZDOManSendTimerField = SilentField(ZDOManType, "m_sendTimer");
@@ -103,6 +112,7 @@ namespace SkadiNet
             ZNetSceneTempCurrentObjectsField = SilentField(ZNetSceneType, "m_tempCurrentObjects");
             ZNetSceneTempCurrentDistantObjectsField = SilentField(ZNetSceneType, "m_tempCurrentDistantObjects");
             PlayerLocalPlayerField = SilentField(PlayerType, "m_localPlayer");
+            ZRpcPingField = SilentField(ZRpcType, "m_ping");
         }
 
         /// <summary>
@@ -312,8 +322,7 @@ namespace SkadiNet
                 object id = GetIdObject(zdo);
                 if (id == null)
                     return false;
-                key = new ZdoIdKey((long)AccessTools.Property(id.GetType(), "UserID").GetValue(id),
-                    (uint)AccessTools.Property(id.GetType(), "ID").GetValue(id));
+                key = new ZdoIdKey((long)ReflectionCache.ZDOIDUserIdProperty.GetValue(id), (uint)ReflectionCache.ZDOIDIdProperty.GetValue(id));
                 return true;
             }
             catch
