@@ -13,7 +13,10 @@ ZSteamSocket.RegisterGlobalCallbacks();
 
 var server = new ZNet(true, 1L);
 server.Awake();
-new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().Start();
+new GameObject("_NetScene").AddComponent<ZNetScene>().Awake();
+var zoneSystem = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+zoneSystem.Awake();
+zoneSystem.Start();
 for (int i = 0; i < 300; i++)
     ZDOMan.instance.CreateNewZDO(new Vector3(i % 20 * 3f, 10f, i / 20 * 3f), "Rock".GetStableHashCode());
 
