@@ -280,13 +280,19 @@ namespace SkadiNet
             }
         }
 
-        internal static bool TryRead<T>(object instance, FieldInfo field, ref T value)
+        /// <summary>
+        /// Reads a field, or calls a parameterless method, of the instance.
+        /// </summary>
+        internal static bool TryRead<T>(object instance, MemberInfo member, ref T value)
         {
             try
             {
-                if (instance == null || field == null || !(field.GetValue(instance) is T read))
+                if (instance == null || member == null)
                     return false;
-                value = read;
+                object read = member is FieldInfo field ? field.GetValue(instance) : ((MethodInfo)member).Invoke(instance, null);
+                if (!(read is T typed))
+                    return false;
+                value = typed;
                 return true;
             }
             catch
@@ -334,7 +340,7 @@ namespace SkadiNet
         internal static bool TryGetPosition(object zdo, out Vector3 position)
         {
             position = Vector3.zero;
-            return TryCall(zdo, ReflectionCache.ZDOGetPositionMethod, ref position);
+            return NetReflection.TryRead(zdo, ReflectionCache.ZDOGetPositionMethod, ref position);
         }
 
         /// <summary>
@@ -343,19 +349,19 @@ namespace SkadiNet
         internal static bool TryGetPrefabHash(object zdo, out int hash)
         {
             hash = 0;
-            return TryCall(zdo, ReflectionCache.ZDOGetPrefabMethod, ref hash) && hash != 0;
+            return NetReflection.TryRead(zdo, ReflectionCache.ZDOGetPrefabMethod, ref hash) && hash != 0;
         }
 
         internal static bool TryGetOwner(object zdo, out long owner)
         {
             owner = 0;
-            return TryCall(zdo, ReflectionCache.ZDOGetOwnerMethod, ref owner);
+            return NetReflection.TryRead(zdo, ReflectionCache.ZDOGetOwnerMethod, ref owner);
         }
 
         internal static bool IsOwner(object zdo)
         {
             bool owner = false;
-            return TryCall(zdo, ReflectionCache.ZDOIsOwnerMethod, ref owner) && owner;
+            return NetReflection.TryRead(zdo, ReflectionCache.ZDOIsOwnerMethod, ref owner) && owner;
         }
 
         internal static bool TryGetServerSessionId(out long sessionId)
@@ -407,21 +413,6 @@ namespace SkadiNet
                 yield break;
             foreach (object peer in peers)
                 yield return peer;
-        }
-
-        private static bool TryCall<T>(object instance, MethodInfo method, ref T value)
-        {
-            try
-            {
-                if (instance == null || method == null || !(method.Invoke(instance, null) is T read))
-                    return false;
-                value = read;
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
         }
     }
 
