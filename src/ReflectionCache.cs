@@ -188,14 +188,9 @@ namespace SkadiNet
 
         internal static object GetSocketFromRpc(object rpc)
         {
-            try
-            {
-                return rpc == null ? null : ReflectionCache.ZRpcSocketField?.GetValue(rpc);
-            }
-            catch
-            {
-                return null;
-            }
+            object socket = null;
+            TryRead(rpc, ReflectionCache.ZRpcSocketField, ref socket);
+            return socket;
         }
 
         internal static bool TryGetPeerUid(object peer, out long uid)
@@ -310,14 +305,9 @@ namespace SkadiNet
     {
         internal static object GetIdObject(object zdo)
         {
-            try
-            {
-                return zdo == null ? null : ReflectionCache.ZDOUidField?.GetValue(zdo);
-            }
-            catch
-            {
-                return null;
-            }
+            object id = null;
+            NetReflection.TryRead(zdo, ReflectionCache.ZDOUidField, ref id);
+            return id;
         }
 
         internal static bool TryGetIdKey(object zdo, out ZdoIdKey key)
