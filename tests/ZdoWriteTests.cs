@@ -144,8 +144,15 @@ namespace SkadiNet.Tests
             Session.World();
             var session = new Session(clientPosition: new Vector3(2f, 10f, 0f));
             (MonsterAI monster, Character player, ZDO zdo) = Fight(session);
+            session.Pump();
+            session.Server.Awake();
             monster.SetTarget(player);
+            session.Pump();
             Assert.Equal(2L, zdo.GetOwner());
+            // The new owner's own copy learns of the handover.
+            session.Client.Awake();
+            Assert.Equal(2L, ZDOMan.instance.GetZDO(zdo.m_uid).GetOwner());
+            session.Server.Awake();
             zdo.SetOwner(1L);
             monster.SetTarget(player);
             Assert.Equal(1L, zdo.GetOwner());

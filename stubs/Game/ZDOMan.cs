@@ -135,8 +135,14 @@ public class ZDOMan
 
     private static ulong Revision(ZDO zdo) => ((ulong)zdo.OwnerRevision << 32) | zdo.DataRevision;
 
-    private static bool NeedsSend(ZDOPeer peer, ZDO zdo) =>
-        zdo.GetOwner() != peer.m_peer.m_uid && (!peer.m_sent.TryGetValue(zdo.m_uid, out ulong sent) || sent != Revision(zdo));
+    // The owner gets no echo of its own data, only the news that it became the owner.
+    private static bool NeedsSend(ZDOPeer peer, ZDO zdo)
+    {
+        bool had = peer.m_sent.TryGetValue(zdo.m_uid, out ulong sent);
+        if (zdo.GetOwner() == peer.m_peer.m_uid)
+            return had && sent >> 32 != zdo.OwnerRevision;
+        return !had || sent != Revision(zdo);
+    }
 
     // Near objects lie within the near distance in zones, distant ones within the far distance.
     [MethodImpl(MethodImplOptions.NoInlining)]
