@@ -96,11 +96,19 @@ namespace SkadiNet.Tests
         public void PackageHandlersRunThroughTheFastPathAndFaultsStillSurface()
         {
             var session = new Session();
-            string stack = null;
-            session.ClientPeer.m_rpc.Register<ZPackage>("Probe", (rpc, pkg) => stack = new StackTrace().ToString());
-            session.ServerPeer.m_rpc.Invoke("Probe", new ZPackage());
+            byte[] received = null;
+            StackFrame[] frames = null;
+            session.ClientPeer.m_rpc.Register<ZPackage>("Probe", (rpc, pkg) => (received, frames) = (pkg.GetArray(), new StackTrace().GetFrames()));
+            var probe = new ZPackage();
+            probe.Write("probe");
+            session.ServerPeer.m_rpc.Invoke("Probe", probe);
             session.Pump(1);
-            Assert.Contains("RpcPackageInvokePatch.Invoke", stack);
+            Assert.Equal(probe.GetArray(), received);
+            // The typed call reaches the handler: no reflection invoke stands between it and the patched Invoke.
+            Type[] callers = frames.Select(frame => frame.GetMethod()?.DeclaringType).ToArray();
+            int patched = Array.IndexOf(callers, typeof(RpcPackageInvokePatch));
+            Assert.True(patched > 0);
+            Assert.DoesNotContain(callers.Take(patched), type => type?.Namespace == "System.Reflection");
 
             session.ClientPeer.m_rpc.Register<ZPackage>("Fault", (rpc, pkg) => throw new InvalidOperationException("handler fault"));
             session.ServerPeer.m_rpc.Invoke("Fault", new ZPackage());

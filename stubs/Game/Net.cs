@@ -132,7 +132,6 @@ public class ZSteamSocket : IDisposable
     private readonly Queue<byte[]> m_inbox = new Queue<byte[]>();
     private int m_sendQueue;
     public long m_totalSent;
-    public long m_totalRecv;
 
     private ZSteamSocket()
     {
@@ -181,7 +180,6 @@ public class ZSteamSocket : IDisposable
         if (m_inbox.Count == 0)
             return null;
         byte[] data = m_inbox.Dequeue();
-        m_totalRecv += data.Length;
         if (m_remote != null)
             m_remote.m_sendQueue -= data.Length;
         return new ZPackage(data);
@@ -190,8 +188,6 @@ public class ZSteamSocket : IDisposable
     // Bytes this end sent that the other end has not received yet.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetSendQueueSize() => m_sendQueue;
-
-    public bool IsConnected() => m_remote != null;
 
     public void Dispose()
     {
@@ -236,8 +232,6 @@ public class ZRpc : IDisposable
     {
         m_socket = socket;
     }
-
-    public ZSteamSocket GetSocket() => m_socket;
 
     public void Register<T>(string name, Action<ZRpc, T> f)
     {
@@ -387,8 +381,6 @@ public class ZNet
     }
 
     public bool IsServer() => m_isServer;
-
-    public long GetUID() => ZDOMan.GetSessionID();
 
     public Vector3 GetReferencePosition() => m_referencePosition;
 
