@@ -1,6 +1,8 @@
 using HarmonyLib;
+using HarmonyLib.Public.Patching;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace SkadiNet
@@ -29,7 +31,7 @@ namespace SkadiNet
             _allowTargetPrefixPostfix = allowTargetPrefixPostfix;
             // Reads Harmony's internal registry directly; any change to its shape stops
             // construction.
-            var registries = AccessTools.DeclaredField(typeof(HarmonyLib.Public.Patching.PatchManager), "PatchInfos");
+            var registries = AccessTools.DeclaredField(typeof(PatchManager), "PatchInfos");
             if (registries == null || !registries.IsStatic || registries.FieldType != typeof(Dictionary<MethodBase, PatchInfo>))
                 throw new InvalidOperationException("Harmony patch-record registry unavailable.");
             // Patches on the helper definition or on the registry methods this class calls also
@@ -40,16 +42,14 @@ namespace SkadiNet
                 RegistryMethod("GetPatchInfo", "1ADBF6B5D169CCF2191B8E20EBA25F5E99AB83A901958D384E66214D50010C72"),
                 RegistryMethod("GetPatchedMethods", "41ED9AAC390F9E0472F70A1A29546B4C42778FABBA6D58053C2D1E3F117785DF") };
             _registry = (Dictionary<MethodBase, PatchInfo>)registries.GetValue(null);
-            foreach (var helper in closedHelpers) HarmonyLib.Public.Patching.PatchManager.ToPatchInfo(helper);
-            _target = HarmonyLib.Public.Patching.PatchManager.ToPatchInfo(target);
-            _dependencies = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                dependencies, method => HarmonyLib.Public.Patching.PatchManager.ToPatchInfo(method)));
+            foreach (var helper in closedHelpers) PatchManager.ToPatchInfo(helper);
+            _target = PatchManager.ToPatchInfo(target);
+            _dependencies = dependencies.Select(PatchManager.ToPatchInfo).ToArray();
             RefreshClosedHelpers();
             // Construction fails if the target already has a transpiler, a disallowed wrapper, or
             // any hook on a dependency or closed helper.
             if (_target.transpilers.Length != 0 || !AllowsTargetWrappers(_target) ||
-                System.Linq.Enumerable.Any(_dependencies, (PatchInfo state) => !Empty(state)) ||
-                System.Linq.Enumerable.Any(_closedHelpers, (PatchInfo state) => !Empty(state)))
+                _dependencies.Any(state => !Empty(state)) || _closedHelpers.Any(state => !Empty(state)))
                 throw new InvalidOperationException("Related serialization hooks are already installed.");
         }
 
@@ -61,7 +61,7 @@ namespace SkadiNet
 
         private static MethodInfo RegistryMethod(string name, string fingerprint)
         {
-            var method = AccessTools.DeclaredMethod(typeof(HarmonyLib.Public.Patching.PatchManager), name);
+            var method = AccessTools.DeclaredMethod(typeof(PatchManager), name);
             // Only the method body behind the expected fingerprint is accepted.
             if (CandidateCacheContract.Fingerprint(method) != fingerprint)
                 throw new InvalidOperationException("Harmony patch-record behavior changed: " + name);
@@ -71,8 +71,7 @@ namespace SkadiNet
         internal void RecordTranspiler(string owner, MethodInfo rewrite)
         {
             // Throws unless exactly one transpiler on the target matches both owner and method.
-            _ownTranspiler = System.Linq.Enumerable.Single(_target.transpilers,
-                (Patch patch) => patch.owner == owner && patch.PatchMethod == rewrite);
+            _ownTranspiler = _target.transpilers.Single(patch => patch.owner == owner && patch.PatchMethod == rewrite);
         }
 
         internal bool AllowsOptimization()
@@ -86,7 +85,7 @@ namespace SkadiNet
                 catch { _refreshFailed = true; return false; }
             }
             // Reference comparison: the recorded patch must be the only transpiler.
-            if (!AllowsTargetWrappers(_target) || _target.transpilers.Length != 1 || (object)_target.transpilers[0] != _ownTranspiler)
+            if (!AllowsTargetWrappers(_target) || _target.transpilers.Length != 1 || _target.transpilers[0] != _ownTranspiler)
                 return false;
             foreach (var state in _dependencies) if (!Empty(state)) return false;
             foreach (var helper in _closedHelpers) if (!Empty(helper)) return false;
@@ -98,12 +97,10 @@ namespace SkadiNet
             // The count is captured before scanning, so entries added during the scan trigger
             // another rescan next time.
             int count = _registry.Count;
-            _closedHelpers = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.OfType<MethodInfo>(HarmonyLib.Public.Patching.PatchManager.GetPatchedMethods()),
-                    (MethodInfo m) => m.IsGenericMethod && !m.IsGenericMethodDefinition &&
-                        m.GetGenericMethodDefinition() == _helperDefinition),
-                HarmonyLib.Public.Patching.PatchManager.ToPatchInfo));
+            _closedHelpers = PatchManager.GetPatchedMethods().OfType<MethodInfo>()
+                .Where(m => m.IsGenericMethod && !m.IsGenericMethodDefinition &&
+                    m.GetGenericMethodDefinition() == _helperDefinition)
+                .Select(PatchManager.ToPatchInfo).ToArray();
             _registryCount = count;
         }
 
