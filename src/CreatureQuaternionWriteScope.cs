@@ -1,14 +1,16 @@
+using System;
+
 namespace SkadiNet;
 
 /// <summary>
 /// Exempts one (zdo, hash) write on the current thread from quaternion culling. Nested scopes
 /// restore the outer pair on Dispose.
 /// </summary>
-internal readonly struct CreatureQuaternionWriteScope : System.IDisposable
+internal readonly struct CreatureQuaternionWriteScope : IDisposable
 {
-    [System.ThreadStatic]
+    [ThreadStatic]
     private static object _zdo;
-    [System.ThreadStatic]
+    [ThreadStatic]
     private static int _hash;
     private readonly object _previousZdo;
     private readonly int _previousHash;

@@ -5,6 +5,7 @@ using HarmonyLib;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -84,12 +85,12 @@ namespace SkadiNet
                 _setPosition=MethodDelegate<Action<object,Vector3>>(SetPositionMethod);
                 _setVector=MethodDelegate<Action<object,int,Vector3>>(SetVectorMethod);
                 _setQuaternion=MethodDelegate<Action<object,int,Quaternion>>(SetQuaternionMethod);
-                var zdoArg=System.Linq.Expressions.Expression.Parameter(typeof(object),"zdo");
+                var zdoArg=Expression.Parameter(typeof(object),"zdo");
                 var zdoId=ReflectionCache.ZDOIDType??AccessTools.TypeByName("ZDOID");
-                var uid=System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(zdoArg,zdo),RequireField(zdo,"m_uid",zdoId));
+                var uid=Expression.Field(Expression.Convert(zdoArg,zdo),RequireField(zdo,"m_uid",zdoId));
                 // Builds the id key from m_uid's UserID and ID through ZdoIdKey's non-public
                 // constructor.
-                _id=System.Linq.Expressions.Expression.Lambda<Func<object,ZdoIdKey>>(System.Linq.Expressions.Expression.New(typeof(ZdoIdKey).GetConstructor(System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic,null,new[]{typeof(long),typeof(uint)},null),System.Linq.Expressions.Expression.Call(uid,RequireMethod(zdoId,"get_UserID",typeof(long))),System.Linq.Expressions.Expression.Call(uid,RequireMethod(zdoId,"get_ID",typeof(uint)))),zdoArg).Compile();
+                _id=Expression.Lambda<Func<object,ZdoIdKey>>(Expression.New(typeof(ZdoIdKey).GetConstructor(BindingFlags.Instance|BindingFlags.NonPublic,null,new[]{typeof(long),typeof(uint)},null),Expression.Call(uid,RequireMethod(zdoId,"get_UserID",typeof(long))),Expression.Call(uid,RequireMethod(zdoId,"get_ID",typeof(uint)))),zdoArg).Compile();
                 _ready=true;
                 ModConfig.Enabled.SettingChanged+=SettingsChanged;
             }
@@ -269,12 +270,12 @@ namespace SkadiNet
         private static FieldInfo RequireField(Type type,string name,Type value,bool isStatic=false)
         {var field=type==null?null:AccessTools.DeclaredField(type,name);if(field==null||field.FieldType!=value||field.IsStatic!=isStatic)throw new MissingFieldException(type!=null?type.FullName:null,name);return field;}
         private static Func<object,T> FieldGetter<T>(FieldInfo field)
-        {var instance=System.Linq.Expressions.Expression.Parameter(typeof(object),"instance");
+        {var instance=Expression.Parameter(typeof(object),"instance");
         // Converting to T boxes value-type fields when T is object.
-        return System.Linq.Expressions.Expression.Lambda<Func<object,T>>(System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(instance,field.DeclaringType),field),typeof(T)),instance).Compile();}
+        return Expression.Lambda<Func<object,T>>(Expression.Convert(Expression.Field(Expression.Convert(instance,field.DeclaringType),field),typeof(T)),instance).Compile();}
         private static Action<object,T> FieldSetter<T>(FieldInfo field)
-        {var instance=System.Linq.Expressions.Expression.Parameter(typeof(object),"instance");var value=System.Linq.Expressions.Expression.Parameter(typeof(T),"value");
-        return System.Linq.Expressions.Expression.Lambda<Action<object,T>>(System.Linq.Expressions.Expression.Assign(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(instance,field.DeclaringType),field),value),instance,value).Compile();}
+        {var instance=Expression.Parameter(typeof(object),"instance");var value=Expression.Parameter(typeof(T),"value");
+        return Expression.Lambda<Action<object,T>>(Expression.Assign(Expression.Field(Expression.Convert(instance,field.DeclaringType),field),value),instance,value).Compile();}
         private static Func<object,T> Getter<T>(MethodInfo method){return MethodDelegate<Func<object,T>>(method);}
         /// <summary>
         /// The first delegate parameter is the instance, cast to the declaring type. The remaining
@@ -283,11 +284,11 @@ namespace SkadiNet
         /// </summary>
         private static T MethodDelegate<T>(MethodInfo method) where T : Delegate
         {
-            var parameters=typeof(T).GetMethod("Invoke").GetParameters();var args=new System.Linq.Expressions.ParameterExpression[parameters.Length];
-            for(int i=0;i<args.Length;i++)args[i]=System.Linq.Expressions.Expression.Parameter(parameters[i].ParameterType,"p"+i);
-            var operands=new System.Linq.Expressions.Expression[args.Length-1];for(int i=0;i<operands.Length;i++)operands[i]=args[i+1];
-            var call=System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Convert(args[0],method.DeclaringType),method,operands);
-            return System.Linq.Expressions.Expression.Lambda<T>(call,args).Compile();
+            var parameters=typeof(T).GetMethod("Invoke").GetParameters();var args=new ParameterExpression[parameters.Length];
+            for(int i=0;i<args.Length;i++)args[i]=Expression.Parameter(parameters[i].ParameterType,"p"+i);
+            var operands=new Expression[args.Length-1];for(int i=0;i<operands.Length;i++)operands[i]=args[i+1];
+            var call=Expression.Call(Expression.Convert(args[0],method.DeclaringType),method,operands);
+            return Expression.Lambda<T>(call,args).Compile();
         }
     }
 }

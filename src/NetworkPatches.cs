@@ -15,7 +15,7 @@ namespace SkadiNet
             return TargetMethod() != null;
         }
 
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             return ReflectionCache.ZNetOnNewConnectionMethod;
         }
@@ -32,7 +32,7 @@ namespace SkadiNet
         private static Func<object, object> _stream;
         private static Func<object, object> _writer;
 
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             Type type = ReflectionCache.ZPackageType;
             return type == null ? null : AccessTools.DeclaredMethod(type, "Write", new[] { type });
@@ -175,7 +175,7 @@ namespace SkadiNet
             return TargetMethod() != null;
         }
 
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             Type type = ReflectionCache.ZRpcType ?? AccessTools.TypeByName("ZRpc");
             return type == null ? null : AccessTools.Method(type, "ReceivePing");

@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
 using HarmonyLib;
+using HarmonyLib.Public.Patching;
 using UnityEngine;
 
 namespace SkadiNet;
@@ -41,7 +42,7 @@ internal static class RawCandidateCache
             _patchStates = CandidateCacheContract.ReadDependencies.Cast<MethodBase>()
                 .Concat(CandidateCacheContract.ReadConstructors)
                 .Concat(CandidateCacheContract.MutationMethods)
-                .Distinct().ToArray().Select(HarmonyLib.Public.Patching.PatchManager.ToPatchInfo).ToArray();
+                .Distinct().Select(PatchManager.ToPatchInfo).ToArray();
             // Existing hooks on any related method abort installation before anything is patched.
             if (_patchStates.Any(s => AllPatches(s).Any()))
                 throw new InvalidOperationException("Related sector-query/mutation Harmony hooks are already installed.");

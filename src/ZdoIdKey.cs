@@ -12,6 +12,6 @@ namespace SkadiNet
         /// <summary>
         /// Hashes both fields, matching Equals: (527 + UserId hash) * 31 + Id hash.
         /// </summary>
-        public override int GetHashCode() => (unchecked(17 * 31) + UserId.GetHashCode()) * 31 + Id.GetHashCode();
+        public override int GetHashCode() => (17 * 31 + UserId.GetHashCode()) * 31 + Id.GetHashCode();
     }
 }
