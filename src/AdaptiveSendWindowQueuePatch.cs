@@ -13,7 +13,7 @@ namespace SkadiNet
     [HarmonyPatch]
     internal static class AdaptiveSendWindowQueuePatch
     {
-        private const int GameQueueLimitBytes = 10240;
+        internal const int GameQueueLimitBytes = 10240;
 
         private static bool Prepare()
         {

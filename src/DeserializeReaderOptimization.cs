@@ -196,8 +196,8 @@ internal static class DeserializeReaderOptimization
                     fast[i].operand = TypedRead.MakeGenericMethod(_kind, _uid, method.GetGenericArguments()[0]);
             }
             var fallback = generator.DefineLabel();
-            var original2 = Clone(original, generator);
-            original2[0].labels.Add(fallback);
+            var originalCopy = Clone(original, generator);
+            originalCopy[0].labels.Add(fallback);
             // The gate is evaluated on every Deserialize call. When it returns false, execution
             // branches to the unmodified copy placed after the typed one.
             var output = new List<CodeInstruction>
@@ -206,7 +206,7 @@ internal static class DeserializeReaderOptimization
                 new(OpCodes.Brfalse, fallback),
             };
             output.AddRange(fast);
-            output.AddRange(original2);
+            output.AddRange(originalCopy);
             _rewritten = true;
             return output;
         }

@@ -133,7 +133,7 @@ namespace SkadiNet
             {
                 // With the scheduler off, both entry points return a fixed 10240 bytes regardless
                 // of ZdoQueueLimitBytes.
-                return 10240;
+                return AdaptiveSendWindowQueuePatch.GameQueueLimitBytes;
             }
 
             int cap = EffectiveConfig.ZdoQueueLimitBytes;
@@ -149,10 +149,8 @@ namespace SkadiNet
                 return cap;
             }
 
-            int window;
-            string reason;
-            window = SelectForSocket(NetReflection.GetSocketFromRpc(NetReflection.GetPeerRpc(peer)),
-                (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency, cap, out reason);
+            int window = SelectForSocket(NetReflection.GetSocketFromRpc(NetReflection.GetPeerRpc(peer)),
+                (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency, cap, out string reason);
             Record(peer, cap, window, reason);
             return window;
         }
@@ -162,7 +160,7 @@ namespace SkadiNet
             // A disabled or out-of-scope path uses the unchanged master budget.
             if (!EffectiveConfig.SchedulerEnabled)
             {
-                return 10240;
+                return AdaptiveSendWindowQueuePatch.GameQueueLimitBytes;
             }
 
             int cap = EffectiveConfig.ZdoQueueLimitBytes;
@@ -171,8 +169,7 @@ namespace SkadiNet
                 return cap;
             }
 
-            string ignored;
-            return SelectForSocket(socket, nowSeconds, cap, out ignored);
+            return SelectForSocket(socket, nowSeconds, cap, out _);
         }
 
         private static int SelectForSocket(object socket, double nowSeconds, int cap, out string reason)
@@ -275,7 +272,7 @@ namespace SkadiNet
                 // reported as invalid telemetry.
                 LastDecisionReason = cap == 0
                     ? "fallback-disabled-cap"
-                    : Finite(now) && Finite(observation.TimestampSeconds) && now - observation.TimestampSeconds > AdaptiveWindowState.FreshnessSeconds
+                    : Finite(now) && Finite(observation.TimestampSeconds) && now - observation.TimestampSeconds > FreshnessSeconds
                         ? "fallback-stale-telemetry"
                         : "fallback-invalid-telemetry";
                 return cap;
@@ -287,14 +284,14 @@ namespace SkadiNet
                 : 0.05;
 
             // A fresh handle starts at its cap; a telemetry gap or clock step restarts the state.
-            if (!_initialized || now - _lastSampleSeconds > AdaptiveWindowState.FreshnessSeconds || now < _lastCallSeconds)
+            if (!_initialized || now - _lastSampleSeconds > FreshnessSeconds || now < _lastCallSeconds)
             {
                 _initialized = true;
                 LastWindowBytes = cap;
                 _lastSampleSeconds = observation.TimestampSeconds;
                 // Backdating by one control interval lets the first sample after a restart pass
                 // the control-interval check at once, since the difference equals the interval.
-                _lastControlSeconds = observation.TimestampSeconds - AdaptiveWindowState.ControlIntervalSeconds;
+                _lastControlSeconds = observation.TimestampSeconds - ControlIntervalSeconds;
                 _lastCallSeconds = now;
                 _serviceIntervalSeconds = interval;
                 _outRateEma = observation.OutBytesPerSecond;
@@ -324,7 +321,7 @@ namespace SkadiNet
             // Out-of-order samples, repeated samples and samples within one control interval
             // are not independent observations: keep the previous decision.
             if (observation.TimestampSeconds < _lastSampleSeconds
-                || observation.TimestampSeconds - _lastControlSeconds < AdaptiveWindowState.ControlIntervalSeconds)
+                || observation.TimestampSeconds - _lastControlSeconds < ControlIntervalSeconds)
             {
                 // A lowered cap is reported ahead of the hold reason, because the window did
                 // change.
@@ -438,7 +435,7 @@ namespace SkadiNet
             // byte counts, and non-finite RTT or rate.
             if (!Finite(now) || !Finite(observation.TimestampSeconds)
                 || observation.TimestampSeconds < 0.0 || now < observation.TimestampSeconds
-                || now - observation.TimestampSeconds > AdaptiveWindowState.FreshnessSeconds
+                || now - observation.TimestampSeconds > FreshnessSeconds
                 || !Finite(observation.RttMs) || observation.RttMs < 0f
                 || !Finite(observation.OutBytesPerSecond) || observation.OutBytesPerSecond < 0f
                 || !ValidQuality(observation.LocalQuality) || !ValidQuality(observation.RemoteQuality)
