@@ -203,8 +203,7 @@ namespace SkadiNet
                 };
                 object result = setConfigValue.Invoke(null, arguments);
                 // A null or non-bool result counts as a failure.
-                bool success = result is bool b && b;
-                return success;
+                return result is bool success && success;
             }
             finally
             {
