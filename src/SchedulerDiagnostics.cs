@@ -437,7 +437,7 @@ static class SchedulerDiagnostics
         TransportObservation o = sample.Observation;
         // Both values are in seconds. An observation older than 3 s is reported as not fresh.
         double age = Math.Max(0d, now / (double)Stopwatch.Frequency - o.TimestampSeconds);
-        return FormattableString.Invariant($"{evidence} observationAgeSec={age:F3} observationFresh={age <= 3d} rttMs={o.RttMs:F1} actualOutBytesPerSec={o.OutBytesPerSecond:F1} pendingBytes={o.PendingBytes} unackedBytes={o.UnackedBytes} localQuality={Quality(o.LocalQuality)} remoteQuality={Quality(o.RemoteQuality)}");
+        return FormattableString.Invariant($"{evidence} observationAgeSec={age:F3} observationFresh={age <= AdaptiveWindowState.FreshnessSeconds} rttMs={o.RttMs:F1} actualOutBytesPerSec={o.OutBytesPerSecond:F1} pendingBytes={o.PendingBytes} unackedBytes={o.UnackedBytes} localQuality={Quality(o.LocalQuality)} remoteQuality={Quality(o.RemoteQuality)}");
     }
 
     static string Quality(float quality) => quality < 0 ? "unavailable" : Number(quality);
